@@ -16,7 +16,7 @@ namespace CardReader
                 return 1;
             }
 
-            // the settings that MainWindow.ConnectBtn_Loaded uses
+            // the settings that MainWindow.ConnectBtn_Loaded uses; leaving the using block closes the port
             using (var serialPort = new SerialPort(args[0], 115200, Parity.None, 8, StopBits.One))
             {
                 serialPort.Handshake = Handshake.None;
@@ -28,7 +28,6 @@ namespace CardReader
                         Thread.Sleep(1000);
                     serialPort.Write("Info: Wiegand data : " + args[i] + "\r\nInfo: WIEGAND Bit Len: " + args[i + 1] + "\r\n");
                 }
-                serialPort.Close();
             }
             return 0;
         }
