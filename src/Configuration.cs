@@ -57,8 +57,8 @@ namespace PacsEnroller
             // The first key that opens for writing under the current user is used; if none opens,
             // RunWhenStartsKey is null and the run-at-startup methods throw.
             string[] keys = {
-                @"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Run",
                 @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run",
+                @"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Run",
             };
 
             foreach (var key in keys)

@@ -54,7 +54,11 @@ namespace PacsEnroller
 
         private void ConnectBtn_Click(object sender, RoutedEventArgs e)
         {
-            if (string.IsNullOrEmpty(SerialLogPath.Text))
+            if (ConnectBtn.Content.Equals("Disconnect"))
+            {
+                // disconnect -> the log file is not needed
+            }
+            else if (string.IsNullOrEmpty(SerialLogPath.Text))
             {
                 MessageBox.Show("Invalid Serial Log File.", "ERROR", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
