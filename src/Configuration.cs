@@ -39,9 +39,9 @@ namespace PacsEnroller
 
         static Configuration()
         {
-            var applicationLocation = APP_EXECUTE_PATH = Assembly.GetExecutingAssembly().Location;
-            int idx = applicationLocation.LastIndexOf("\\");
-            APP_LOCATION = applicationLocation.Substring(0, idx);
+            APP_EXECUTE_PATH = Assembly.GetExecutingAssembly().Location;
+            int idx = APP_EXECUTE_PATH.LastIndexOf("\\");
+            APP_LOCATION = APP_EXECUTE_PATH.Substring(0, idx);
             // Resolves to the config file beside the executable, so settings follow the install
             // folder.
             SettingPath = APP_LOCATION + "\\" + SettingPath;
